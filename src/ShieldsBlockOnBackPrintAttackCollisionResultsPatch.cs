@@ -15,9 +15,8 @@ namespace ShieldsBlockOnBack
         /// </summary>
         private static bool Prefix(Mission __instance, Agent attackerAgent, Agent victimAgent, GameEntity hitEntity, AttackCollisionData attackCollisionData, CombatLogData combatLog, bool cancelDamage)
         {
-            bool shouldProceed = CalculateShouldProceed(attackCollisionData, cancelDamage);
             // Dead or fleeing victims get no combat log entry.
-            if (shouldProceed && victimAgent.State == AgentState.Active)
+            if (CalculateShouldProceed(attackCollisionData, cancelDamage) && victimAgent.State == AgentState.Active)
             {
                 object[] parameters = { attackerAgent, victimAgent, hitEntity, combatLog };
                 AccessTools.Method(typeof(Mission), "AddCombatLogSafe").Invoke(__instance, parameters);
@@ -27,12 +26,11 @@ namespace ShieldsBlockOnBack
 
         private static bool CalculateShouldProceed(AttackCollisionData attackCollisionData, bool cancelDamage)
         {
-            bool collisionBoneIndexNegative = attackCollisionData.CollisionBoneIndex == -1;
             // Logs only unblocked agent hits that dealt positive damage on a known bone; a bone
             // index of -1 or a back-shield hit is skipped.
             if (!cancelDamage && attackCollisionData.IsColliderAgent && 
                 !(attackCollisionData.InflictedDamage <= 0 
-                        || collisionBoneIndexNegative) && 
+                        || attackCollisionData.CollisionBoneIndex == -1) && 
                         !(attackCollisionData.AttackBlockedWithShield 
                         || attackCollisionData.CollidedWithShieldOnBack)){
                     return true;
