@@ -19,7 +19,7 @@ namespace ShieldsBlockOnBack
             // but behaviours are still notified below.
             if (!collisionData.AttackBlockedWithShield && !collisionData.CollidedWithShieldOnBack)
             {
-                Blow b2 = attacker.CreateBlowFromBlowAsReflection(b);
+                Blow reflectedBlow = attacker.CreateBlowFromBlowAsReflection(b);
                 if (collisionData.IsColliderAgent)
                 {
                     // Self-inflicted damage is only reflected back when the attacker exists and is
@@ -30,11 +30,11 @@ namespace ShieldsBlockOnBack
                         // rider's own mount.
                         if (victim.IsMount && attacker.MountAgent != null)
                         {
-                            attacker.MountAgent.RegisterBlow(b2);
+                            attacker.MountAgent.RegisterBlow(reflectedBlow);
                         }
                         else
                         {
-                            attacker.RegisterBlow(b2);
+                            attacker.RegisterBlow(reflectedBlow);
                         }
                     }
                     victim.RegisterBlow(b);
@@ -59,7 +59,7 @@ namespace ShieldsBlockOnBack
                     AccessTools.Method(typeof(Mission), "OnEntityHit").Invoke(__instance, parameters);
                     if (b.SelfInflictedDamage > 0)
                     {
-                        attacker.RegisterBlow(b2);
+                        attacker.RegisterBlow(reflectedBlow);
                     }
                 }
             }
